@@ -215,6 +215,7 @@ namespace VelmeRio
                         // e.g. "Session: 47112344;timeout=60".
                         string[] sessionParts = value.Split(';');
                         SessionId = sessionParts[0].Trim();
+                        SessionTimeout = DefaultSessionTimeout;
                         foreach (string part in sessionParts)
                         {
                             int timeout;
