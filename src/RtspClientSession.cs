@@ -567,7 +567,7 @@ namespace VelmeRio
                     int tablesLength = (payload[offset + 2] << 8) | payload[offset + 3];
                     offset += 4;
                     if (tablesLength > 0 && offset + tablesLength <= end)
-                        tables = m_JpegTables = payload.Skip(offset).Take(tablesLength).ToArray();
+                        tables = m_JpegTables = payload.AsSpan(offset, tablesLength).ToArray();
                     offset += tablesLength;
                 }
                 // Only types 0 and 1 (4:2:2 and 4:2:0) have a defined layout.
