@@ -2,11 +2,12 @@
  * Plays one RTSP stream through RtspClient and prints a line for each frame and for each change
  * of liveness, packet loss and RTCP activity, until the given number of seconds has passed or
  * Enter is pressed.
- * Usage: RtspPlay URI normal|multicast|unicast|ssm|tcp [USER PASSWORD] [--seconds N]
+ * Usage: RtspPlay URI normal|multicast|unicast|tcp|ssm GROUP PORT [USER PASSWORD] [--seconds N]
  */
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Ion.Framework.Helpers;
 using VelmeRio;
 
 List<string> arguments = new List<string>(args);
@@ -17,13 +18,20 @@ if (secondsAt >= 0 && secondsAt + 1 < arguments.Count)
     seconds = int.Parse(arguments[secondsAt + 1]);
     arguments.RemoveRange(secondsAt, 2);
 }
+RtspClient client = new RtspClient();
+// ssm takes the group to join and its RTP port after the mode.
+if (arguments.Count >= 4 && arguments[1] == "ssm")
+{
+    client.SSMGroup = IPAddressEx.Parse(arguments[2]);
+    client.SSMPort = int.Parse(arguments[3]);
+    arguments.RemoveRange(2, 2);
+}
 if (arguments.Count != 2 && arguments.Count != 4)
 {
-    Console.Error.WriteLine("usage: RtspPlay URI normal|multicast|unicast|ssm|tcp [USER PASSWORD] [--seconds N]");
+    Console.Error.WriteLine("usage: RtspPlay URI normal|multicast|unicast|tcp|ssm GROUP PORT [USER PASSWORD] [--seconds N]");
     return 2;
 }
 
-RtspClient client = new RtspClient();
 client.Name = "RtspPlay";
 client.Uri = arguments[0];
 client.StreamMode = arguments[1];
