@@ -560,6 +560,9 @@ namespace VelmeRio
                                                 // Delay and retry...
                                                 delayedFailures = Math.Min(delayedFailures + 1, 10);
                                                 m_StopRequested.WaitOne(1000 * delayedFailures);
+                                                // The connection is gone, so no further track is
+                                                // set up on it.
+                                                break;
                                             } // End-of else.
                                         } // End-of if ().
                                     } // End-of foreach ().
@@ -721,17 +724,16 @@ namespace VelmeRio
                 {
                     // See if we need to perform a DNS lookup...
                     bool requiresDnsLookup = m_Uri.Host.Any(x => Char.IsLetter(x));
-                    // A host containing any letter is resolved by DNS and the first returned
-                    // address is used; otherwise the host is parsed as a literal IP address, and a
-                    // malformed one ends in the FormatException catch. IPAddress.None stays when
-                    // the lookup returns no addresses.
+                    // A host containing any letter is resolved by DNS and the first returned IPv4
+                    // address is used, as the socket is IPv4; otherwise the host is parsed as a
+                    // literal IP address, and a malformed one ends in the FormatException catch.
+                    // IPAddress.None stays when the lookup returns no IPv4 address.
                     IPAddress ipAddress = IPAddress.None;
                     if (requiresDnsLookup)
                     {
                         // Get the list of IP addresses for this DNS name.
                         IPHostEntry hostEntry = Dns.GetHostEntry(m_Uri.Host);
-                        if (hostEntry.AddressList.Length >= 1)
-                            ipAddress = hostEntry.AddressList[0];
+                        ipAddress = hostEntry.AddressList.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.None;
                     } // End-of if ().
                     else
                     {
@@ -809,7 +811,7 @@ namespace VelmeRio
                     m_Logger.Log(TraceModule.Network, TraceLevel.Error, string.Format("RtspClient({0}): CreateConnection - Socket exception ({1}):", this.Name, se.SocketErrorCode));
                     m_Logger.Log(TraceModule.Network, se);
                 } // End-of if().
-                m_Socket = null;
+                // The finally closes the socket and clears the field.
                 success = false;
             } // End-of catch.
             catch (FormatException)
@@ -1308,13 +1310,14 @@ namespace VelmeRio
 
             // Set the server IP address.
             IPAddressEx serverIpAddress;
-            // Same letter test as CreateConnection; an unresolved name leaves the server address
-            // as IPAddressEx.Any with a warning instead of failing the setup.
+            // Same letter test and IPv4 choice as CreateConnection; an unresolved name leaves the
+            // server address as IPAddressEx.Any with a warning instead of failing the setup.
             if (m_Uri.Host.Any(x => Char.IsLetter(x)))
             {
                 IPHostEntry hostEntry = Dns.GetHostEntry(m_Uri.Host);
-                if (hostEntry.AddressList.Length > 0)
-                    serverIpAddress = new IPAddressEx(hostEntry.AddressList[0]);
+                IPAddress address = hostEntry.AddressList.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);
+                if (address != null)
+                    serverIpAddress = new IPAddressEx(address);
                 else
                 {
                     // Error.
@@ -1498,11 +1501,14 @@ namespace VelmeRio
                     if (success && m_RtspHelper.StatusCode == (int)HttpStatusCode.OK)
                     {
                         // Only a session whose last reply was 200 is listed and returned; anything
-                        // else returns null.
+                        // else closes the session's connections and returns null.
                         m_ClientSessions.Add(session);
                     } // End-of if ().
                     else
+                    {
+                        session.CloseConnections();
                         session = null;
+                    }
                 } // End-of try.
                 catch (SocketException se)
                 {

@@ -19,10 +19,15 @@ namespace VelmeRio.Tests
     {
         private const string Sdp = "v=0\r\ns=Test\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\n"
             + "a=fmtp:96 packetization-mode=1;sprop-parameter-sets=Z0IAHg==,aM4G4g==\r\na=control:track1\r\n";
+        private const string TwoTrackSdp = "v=0\r\ns=Test\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=control:refused\r\n"
+            + "m=video 0 RTP/AVP 97\r\na=rtpmap:97 H264/90000\r\na=control:track2\r\n";
 
         private readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly List<string> m_Requests = new List<string>();
         private readonly Thread m_ServerThread;
+        private readonly List<DateTime> m_Accepted = new List<DateTime>();
+        private string m_Sdp = Sdp;
+        private int m_Connections = 1;
 
         public RtspClientTests()
         {
@@ -76,11 +81,60 @@ namespace VelmeRio.Tests
             }
         }
 
+        /// <summary>
+        /// SETUP of the first of two video tracks is refused: the client closes that session's
+        /// ports and the connection, waits out one backoff of 1 s and connects again, sending no
+        /// SETUP for the second track on the closed connection and adding no second backoff.
+        /// </summary>
+        [Fact]
+        public void ARefusedSetupEndsTheConnectionAndReconnectsAfterOneBackoff()
+        {
+            m_Sdp = TwoTrackSdp;
+            m_Connections = 2;
+            RtspClient client = new RtspClient
+            {
+                Name = "test",
+                Uri = "rtsp://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/cam",
+                StreamMode = "unicast",
+                Username = "admin",
+                Password = "secret"
+            };
+
+            client.Start();
+            m_ServerThread.Join(10000);                                     // Until the second connection has closed.
+            client.Stop();
+
+            lock (m_Requests)
+                Assert.Equal(new[] { "OPTIONS", "DESCRIBE", "DESCRIBE", "SETUP", "OPTIONS" }, m_Requests.Take(5).Select(r => r.Split(' ')[0]));
+            Assert.Equal(2, m_Accepted.Count);
+            Assert.InRange((m_Accepted[1] - m_Accepted[0]).TotalMilliseconds, 900, 2500);
+            int clientPort;
+            lock (m_Requests)
+                clientPort = int.Parse(Regex.Match(m_Requests[3], "client_port=(\\d+)").Groups[1].Value);
+            using UdpClient rebound = new UdpClient(clientPort);            // Throws while the refused session still holds it.
+        }
+
         private void Serve()
         {
             try
             {
-                using Socket socket = m_Listener.AcceptSocket();
+                for (int connection = 0; connection < m_Connections; connection++)
+                {
+                    using Socket socket = m_Listener.AcceptSocket();
+                    m_Accepted.Add(DateTime.UtcNow);
+                    Converse(socket);
+                }
+            }
+            catch (SocketException)
+            {
+                // The listener stopped.
+            }
+        }
+
+        private void Converse(Socket socket)
+        {
+            try
+            {
                 string transport = "";
                 while (true)
                 {
@@ -95,7 +149,9 @@ namespace VelmeRio.Tests
                     if (method == "DESCRIBE" && !request.Contains("Authorization:"))
                         reply = "RTSP/1.0 401 Unauthorized\r\nCSeq: " + cseq + "\r\nWWW-Authenticate: Basic realm=\"test\"\r\n\r\n";
                     else if (method == "DESCRIBE")
-                        reply += "Content-Base: rtsp://127.0.0.1/cam/\r\nContent-Length: " + Sdp.Length + "\r\n\r\n" + Sdp;
+                        reply += "Content-Base: rtsp://127.0.0.1/cam/\r\nContent-Length: " + m_Sdp.Length + "\r\n\r\n" + m_Sdp;
+                    else if (method == "SETUP" && request.Contains("/refused "))
+                        reply = "RTSP/1.0 461 Unsupported Transport\r\nCSeq: " + cseq + "\r\n\r\n";
                     else if (method == "SETUP")
                     {
                         transport = Regex.Match(request, "Transport: (.*)\r\n").Groups[1].Value;
@@ -115,7 +171,7 @@ namespace VelmeRio.Tests
             }
             catch (SocketException)
             {
-                // The client closed the connection or the listener stopped.
+                // The client closed the connection.
             }
         }
 
