@@ -243,8 +243,8 @@ namespace VelmeRio
             m_AutoHideMouseTimer = new DispatcherTimer();
             m_AutoHideMouseTimer.Tick += AutoHideMouseTimerCallback;
             m_AutoHideMouseTimer.Interval = new TimeSpan(0, 0, AUTOHIDEMOUSETIMEOUT);
-            // The timer starts at once and is never stopped here, so it keeps ticking for the
-            // window's lifetime; OnMouseMove only pushes the next tick back.
+            // The timer starts at once and keeps ticking until ForceClose stops it; OnMouseMove
+            // only pushes the next tick back.
             m_AutoHideMouseTimer.Start();
 
             // The system menu can only be edited once a window handle exists, which is why that
@@ -1102,10 +1102,12 @@ namespace VelmeRio
         /// <summary>
         /// The only path that actually closes the window, since OnClosing cancels every close while
         /// m_ForceClose is false. The flag must be set before Close so that the Closing handler
-        /// sees it.
+        /// sees it. The cursor timer is stopped, as the dispatcher would otherwise keep it and the
+        /// closed window alive.
         /// </summary>
         public void ForceClose()
         {
+            m_AutoHideMouseTimer.Stop();
             m_ForceClose = true;
             Close();
         }
