@@ -150,9 +150,9 @@ namespace VelmeRio
         /// A session enters this list only after its SETUP got a 200 reply, and leaves it only
         /// through TeardownClientSession.
         /// </summary>
-        readonly private List<RtspClientSession> m_ClientSessions = new List<RtspClientSession>(); //<- holds session info (can have 2), RTP->
+        private readonly List<RtspClientSession> m_ClientSessions = new List<RtspClientSession>();
 
-        public RtspClient()    //<- Constructor()
+        public RtspClient()
         {
         } // End-of RtspClient::RtspClient().
 
@@ -441,7 +441,7 @@ namespace VelmeRio
                             string.Format(" RtspClient({0}) FAILED TO STOP.", this.Name));
 
                         // Restart the player.
-						ShellContext.GetInstance().RestartShell();
+                        ShellContext.GetInstance().RestartShell();
                     } // End-of if ().
                     m_RxThread = null;
                 } // End-of if ().
@@ -782,7 +782,7 @@ namespace VelmeRio
                             m_RtspHelper.Password = m_Password;
                             // PathAndQuery keeps both the path and any query string, so parameters
                             // in the URI are not lost.
-                            m_RtspHelper.UriPath = m_Uri.PathAndQuery; //<-------------- Includes the path component.
+                            m_RtspHelper.UriPath = m_Uri.PathAndQuery;
                         } // End-of if ().
                         else
                         {
@@ -1539,7 +1539,7 @@ namespace VelmeRio
             // Connections are opened first, so the ports or channels written into the Transport
             // header are the session's values after CreateConnections; if they cannot be opened,
             // no SETUP is sent and false is returned.
-            if (session.CreateConnections()) //<- Jump to RtspClientSession.cs
+            if (session.CreateConnections())
             {
                 string transportParams = "";
                 switch (session.TransportMode)
@@ -1668,7 +1668,7 @@ namespace VelmeRio
                 session.RtcpActive += OnSessionRtcpActiveChanged;
 
                 // Start tx/rx management on the RTP sockets.
-                success = session.Start(); //<- Jump to RtspClientSession.cs
+                success = session.Start();
 
                 // A failed start is only logged; PLAY is still sent and its outcome decides the
                 // result.
