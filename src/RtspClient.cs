@@ -128,7 +128,7 @@ namespace VelmeRio
         /// Holds either '$', a channel byte and a two-byte big-endian length for interleaved media,
         /// or the first four bytes of an RTSP reply.
         /// </summary>
-        private byte[] m_Header = new byte[4];                      // Buffer for reading in a 4-bye interleaved data header.
+        private byte[] m_Header = new byte[4];                      // Buffer for reading in a 4-byte interleaved data header.
         /// <summary>
         /// These two survive between ProcessInterleavedData calls, so a block cut off by the 100 ms
         /// receive timeout resumes where it stopped. The count includes the four header bytes, so
@@ -862,10 +862,10 @@ namespace VelmeRio
 
             try
             {
-                // Get this services PORT1 configuration.
+                // The URI's port, or the RTSP default port.
                 int serverPort = (m_Uri.IsDefaultPort ? 554 : m_Uri.Port);
 
-                // Build a URI string by parameters directly from the service configuration.
+                // Build the URI string with the port written out.
                 string uriString = String.Format("rtsp://{0}:{1}{2}", m_Uri.Host, serverPort, m_Uri.PathAndQuery);
                 m_LastActivity = DateTime.UtcNow;
                 success = SendRtspRequest(m_RtspHelper.BuildOptionsRequest(uriString));
@@ -1642,13 +1642,13 @@ namespace VelmeRio
             bool success = false;
             try
             {
-                // Get this services PORT1 configuration.
+                // The URI's port, or the RTSP default port.
                 var uri = new Uri(m_UriString);
                 // The PLAY URI is rebuilt with an explicit port, as in InitConnection; it is used
                 // only when the helper has no ContentBase.
                 int serverPort = (uri.IsDefaultPort ? 554 : uri.Port);
 
-                // Build a URI string by parameters directly from the service configuration.
+                // Build the URI string with the port written out.
                 string uriString = String.Format("rtsp://{0}:{1}{2}", uri.Host, serverPort, uri.PathAndQuery);
 
                 // The five handlers below are attached before session.Start, so events raised as
@@ -1897,7 +1897,7 @@ namespace VelmeRio
                     m_Logger.Log(TraceModule.Network, TraceLevel.Verbose, string.Format("RtspClient({0}): Timed out waiting for a response from the RTSP server.", this.Name));
                 }
                 else
-                    throw se;
+                    throw;
             } // End-of catch.
             return receiveCount;
 
