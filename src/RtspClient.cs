@@ -73,10 +73,14 @@ namespace VelmeRio
         /// </summary>
         private const int InterleavedTimeout = 100;                 // 100 milliseconds.
         /// <summary>
-        /// Also used as the byte size of the buffers for SETUP, PLAY and keep-alive replies and for
-        /// RTSP replies read from the interleaved stream.
+        /// Milliseconds Stop waits for the worker thread to end.
         /// </summary>
         private const int StopTimeout = 5000;                       // 5 seconds.
+        /// <summary>
+        /// Byte size of the buffers for SETUP, PLAY and keep-alive replies and for RTSP replies
+        /// read from the interleaved stream.
+        /// </summary>
+        private const int RtspReplyBufferSize = 5000;
         private readonly ILogger m_Logger = ShellContext.GetInstance().Logger;
         private string m_Name = string.Empty;                       // An optional name for this RtspClient for debugging purposes.
         /// <summary>
@@ -1036,7 +1040,7 @@ namespace VelmeRio
                     m_Socket.ReceiveTimeout = RxTimeout;
                     if (success)
                     {
-                        byte[] buffer = new byte[StopTimeout];
+                        byte[] buffer = new byte[RtspReplyBufferSize];
                         int receiveCount = WaitForRtspResponse(buffer);
                         success = m_RtspHelper.ParseRtspResponse(buffer, 0, receiveCount);
                     }
@@ -1148,7 +1152,7 @@ namespace VelmeRio
                             if (first)
                             {
                                 // Allocate an appropriate buffer.
-                                m_InterleavedData = new byte[StopTimeout];
+                                m_InterleavedData = new byte[RtspReplyBufferSize];
                                 Array.Copy(m_Header, m_InterleavedData, m_Header.Length);
                             }
 
@@ -1572,11 +1576,11 @@ namespace VelmeRio
                 {
                     m_LastActivity = DateTime.UtcNow;
                     // SETUP goes to the track's control URI from the SDP rather than the base URI,
-                    // and the reply is read into a StopTimeout-sized buffer.
+                    // and the reply is read into an RtspReplyBufferSize buffer.
                     success = SendRtspRequest(m_RtspHelper.BuildSetupRequest(track.ControlUri, transportParams));
                     if (success)
                     {
-                        byte[] buffer = new byte[StopTimeout];
+                        byte[] buffer = new byte[RtspReplyBufferSize];
                         int receiveCount = WaitForRtspResponse(buffer);
                         success = m_RtspHelper.ParseRtspResponse(buffer, 0, receiveCount);
                     }
@@ -1693,7 +1697,7 @@ namespace VelmeRio
 
                 if (success)
                 {
-                    byte[] buffer = new byte[StopTimeout];
+                    byte[] buffer = new byte[RtspReplyBufferSize];
                     int receiveCount = WaitForRtspResponse(buffer);
                     success = m_RtspHelper.ParseRtspResponse(buffer, 0, receiveCount);
                 }
