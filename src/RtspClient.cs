@@ -1607,7 +1607,6 @@ namespace VelmeRio
                     {
                         m_LastRtspError = m_RtspHelper.StatusCodeDescription;
                         m_Logger.Log(TraceModule.Network, TraceLevel.Notice, string.Format(" RtspClient({0}): RTSP SETUP failed ({1}) with {2}.", this.Name, m_RtspHelper.StatusCodeDescription, m_Uri.Host));
-                        session = null;
                     }
                     else
                     {
