@@ -1770,8 +1770,8 @@ namespace VelmeRio
                         // Check if there is enough space
                         if (((col + requestedSquares <= EagleEyeMaxCols) && (row + requestedSquares <= EAGLEEYEMAXROWS)))
                         {
-                            // Check if there are squares available
-                            var availableSquare = false;
+                            // Check whether any cell of the square is taken
+                            var squareTaken = false;
                             // Checks every cell of the size-by-size square at (row, col). The flag
                             // ends true if any cell is already taken, so false means the square is
                             // free.
@@ -1779,12 +1779,12 @@ namespace VelmeRio
                             {
                                 for (var requestedCol = 0; requestedCol < requestedSquares; requestedCol++)
                                 {
-                                    availableSquare = availableSquare || grid[row + requestedCol, col + requestedRow];
+                                    squareTaken = squareTaken || grid[row + requestedRow, col + requestedCol];
                                 }
                             }
 
                             // All squares are free
-                            if (!availableSquare)
+                            if (!squareTaken)
                             {
                                 // Leaves row and col on the chosen top-left cell. The break only
                                 // exits the column loop, so the found check below also ends the
@@ -1809,7 +1809,7 @@ namespace VelmeRio
                     for (var requestedCol = 0; requestedCol < requestedSquares; requestedCol++)
                     {
                         // Marks the square as occupied, so later entries are packed around it.
-                        grid[row + requestedCol, col + requestedRow] = true;
+                        grid[row + requestedRow, col + requestedCol] = true;
                     }
                 }
 
